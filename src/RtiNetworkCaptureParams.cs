@@ -18,13 +18,13 @@ namespace ElviLor.Enc.Net
         }
         public ContentKind DroppedContent
         {
-            get => _params.DroppedContent;
-            set => _params.DroppedContent = value;
+            get => (ContentKind)_params.DroppedContent;
+            set => _params.DroppedContent = (Rti.Utility.ContentKind)value;
         }
         public TrafficKind Traffic
         {
-            get => _params.Traffic;
-            set => _params.Traffic = value;
+            get => (TrafficKind)_params.Traffic;
+            set => _params.Traffic = (Rti.Utility.TrafficKind)value;
         }
         public bool ParseEncryptedContent
         {
