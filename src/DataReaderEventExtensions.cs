@@ -1,5 +1,4 @@
 using ElviLor.Enc.Common;
-using ElviLor.Enc.Net.Protocols.SyncConfiguration;
 using Microsoft.Extensions.Logging;
 using Omg.Dds.Subscription;
 using Rti.Dds.Core.Status;

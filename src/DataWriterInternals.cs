@@ -44,7 +44,7 @@ namespace ElviLor.Enc.Net
     static class DDSEventExtensions
     {
         internal static IObservable<(TEntity entity, TStatus status)> CreateEventObservable<TEntity, TStatus, THandler>(
-            TEntity entity,
+            this TEntity entity,
             Func<Action<TEntity, TStatus>, THandler> createHandler,
             Action<TEntity, THandler> subscribe,
             Action<TEntity, THandler> unsubscribe)

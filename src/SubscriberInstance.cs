@@ -382,7 +382,7 @@ namespace ElviLor.Enc.Net
                 try
                 {
                     // An empty or null profile resolves to the factory default QoS.
-                    var qos = QosResolver.GetDataReaderQos(profile);
+                    var qos = QosResolver.GetDataReaderQos(topic.Name, profile);
                     return (IDataReader)ConstructorBuilderFactory.Create(typeof(DataReaderInstance<>))
                                         .Generic(topic.Key.TopicType)
                                         .Arguments(typeof(ISubscriberProvider), typeof(ITopic), typeof(DataReaderQos))
