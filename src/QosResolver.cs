@@ -20,7 +20,7 @@ public static class QosResolver
     /// Replaced by Initialize; every lookup reads it at call time, so later calls see the new
     /// provider.
     /// </summary>
-    internal static QosProvider Provider { get; set; } = QosProvider.Default;
+    internal static Rti.Dds.Core.QosProvider Provider { get; set; } = Rti.Dds.Core.QosProvider.Default;
 
     private static readonly ILogger Logger = DefaultLoggerFactory.CreateLogger(nameof(QosResolver));
     private static void LogDebug(string message, params (string, object)[] properties)
@@ -69,7 +69,7 @@ public static class QosResolver
         if (string.IsNullOrEmpty(qosUri))
         {
             // Keep the default QosProvider
-            Provider = QosProvider.Default;
+            Provider = Rti.Dds.Core.QosProvider.Default;
             return;
         }
 
@@ -77,7 +77,7 @@ public static class QosResolver
         {
             // The profile file given by the URI is loaded and the user profile file is ignored, so
             // only that file plus built-in settings are used.
-            Provider = new QosProvider(Profile.Default.With(profile =>
+            Provider = new Rti.Dds.Core.QosProvider(Profile.Default.With(profile =>
             {
                 profile.UrlProfile.Add(qosUri);
                 profile.IgnoreUserProfile = true;
