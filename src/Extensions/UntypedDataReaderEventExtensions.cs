@@ -36,7 +36,7 @@ public static class UntypedDataReaderEventExtensions
 
                         // Samples are taken, which removes them from the reader cache, and the
                         // loan is returned when the using block ends.
-                        using var samples = (LoanedSamples<object>)reader.TakeUntyped();
+                        using var samples = (LoanedSamples<object>)selector.Take();
 
 
                         // 通知观察者
