@@ -111,6 +111,15 @@ namespace ElviLor.Enc.Net
             buffer.Advance(byteCount);
         }
 
-        
+        /// <summary>
+        /// primitive/enum 원소 하나를 읽습니다. <see cref="BinarySerializer.EncodeAt"/>가 쓴 원소의 역 연산입니다.
+        /// </summary>
+        protected static object? ReadPrimitiveElement(ReadOnlySequence<byte> buffer, Type elemType, int align, bool isLittleEndian, ref int offset)
+        {
+            var element = BinaryUtil.InstanceOf(elemType)!;
+            BinarySerializer.DecodeAt(buffer, elemType, element, align, false, isLittleEndian, BinarySerializer.Encoding, ref offset);
+            return element;
+        }
+
     }
 }

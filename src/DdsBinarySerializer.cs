@@ -320,6 +320,7 @@ public class DdsBinarySerializer
             }
             // Members with no known size are skipped without moving the offset.
             if (alignCount <= 0) return;
+            offset += align > 1 ? -offset & Math.Min(alignCount, align) - 1 : 0;
 
             var value = member.GetValue(target);
             // Existing reference-type instances are decoded in place, so their identity and any
