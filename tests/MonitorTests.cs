@@ -31,6 +31,35 @@ public class MonitorTests
     }
 
     [Fact]
+    public void CaptureStartFormsFollowTheirDomainAndTheDefaultParams()
+    {
+        var files = Enumerable.Range(0, 3).Select(_ => Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).ToArray();
+        using (var first = DomainParticipantInstance.Create(63))
+        using (var second = DomainParticipantInstance.Create(64))
+        {
+            first.GetOrCreateSubscriber().GetOrCreateDataReader(typeof(CaptureMessage));
+            second.GetOrCreateSubscriber().GetOrCreateDataReader(typeof(CaptureMessage));
+            RtiNetworkCapture.SetDefaultParams(new RtiNetworkCaptureParams { Traffic = TrafficKind.In });
+            var captures = new[]
+            {
+                RtiNetworkCapture.Start(first, files[0]),
+                RtiNetworkCapture.Start(files[1], new RtiNetworkCaptureParams { Traffic = TrafficKind.Out }),
+                RtiNetworkCapture.Start(files[2]),
+            };
+            first.Write(new CaptureMessage(1));
+            second.Write(new CaptureMessage(2));
+            foreach (var capture in captures) capture.Dispose();
+            RtiNetworkCapture.SetDefaultParams(new RtiNetworkCaptureParams());
+        }
+
+        string Line(string direction, int domain, int id) => $"{direction} domain={domain} topic=CaptureMessage sample={new CaptureMessage(id)}";
+        Assert.Equal(new[] { Line("IN", 63, 1) }, File.ReadAllLines(files[0]));
+        Assert.Equal(new[] { Line("OUT", 63, 1), Line("OUT", 64, 2) }, File.ReadAllLines(files[1]));
+        Assert.Equal(new[] { Line("IN", 63, 1), Line("IN", 64, 2) }, File.ReadAllLines(files[2]));
+        foreach (var file in files) File.Delete(file);
+    }
+
+    [Fact]
     public void HeapMonitorWritesNamedAndUnnamedSnapshots()
     {
         using var monitor = new RtiHeapMonitor();
