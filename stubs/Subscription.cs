@@ -17,9 +17,9 @@ namespace Rti.Dds.Subscription
     public sealed class DataState
     {
         DataState(SampleState s, ViewState v, InstanceState i) { SampleState = s; ViewState = v; InstanceState = i; }
-        public SampleState SampleState { get; }
-        public ViewState ViewState { get; }
-        public InstanceState InstanceState { get; }
+        internal SampleState SampleState { get; }
+        internal ViewState ViewState { get; }
+        internal InstanceState InstanceState { get; }
         public static DataState Any => With(SampleState.Any, ViewState.Any, InstanceState.Any);
         public static DataState With(SampleState s, ViewState v, InstanceState i) => new(s, v, i);
         internal bool Matches(Sample x) => (SampleState & x.SampleState) != 0 && (ViewState & x.ViewState) != 0 && (InstanceState & x.InstanceState) != 0;
@@ -38,37 +38,26 @@ namespace Rti.Dds.Subscription
     {
         internal ReadCondition(AnyDataReader reader, DataState state) { Reader = reader; StateMask = state; }
         internal AnyDataReader Reader { get; }
-        public DataState StateMask { get; }
+        internal DataState StateMask { get; }
         internal virtual bool Matches(Sample x) => StateMask.Matches(x);
     }
 
     public class QueryCondition : ReadCondition
     {
         internal QueryCondition(AnyDataReader reader, DataState state, Query query) : base(reader, state) { Query = query; }
-        public Query Query { get; }
-        internal override bool Matches(Sample x) => base.Matches(x) && Query.Parsed.Matches(x.Data, Query.Parameters);
+        internal Query Query { get; }
+        internal override bool Matches(Sample x) => base.Matches(x) && Query.Matches(x.Data);
     }
 
-    /// <summary>A query expression with its parameters; the expression is parsed here, so a malformed one throws.</summary>
-    public sealed class Query
-    {
-        internal readonly Expr Parsed;
-        public Query(string expression, IEnumerable<string> parameters)
-        {
-            Parsed = Expr.Parse(expression);
-            Expression = expression;
-            Parameters = parameters.ToArray();
-        }
-        public string Expression { get; }
-        public IReadOnlyList<string> Parameters { get; }
-    }
+    /// <summary>A query expression with its parameters; it is parsed and evaluated like a content filter.</summary>
+    public sealed class Query(string expression, IEnumerable<string> parameters) : Rti.Dds.Topics.Filter(expression, parameters);
 
     /// <summary>Samples taken from a reader.</summary>
     public sealed class LoanedSamples<T> : IDisposable
     {
         readonly List<T> _data;
         internal LoanedSamples(List<T> data) { _data = data; }
-        public int Count => _data.Count;
+        internal int Count => _data.Count;
         public IEnumerable<T> ValidData() => _data;
         public void Dispose() { }
     }

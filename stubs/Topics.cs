@@ -32,8 +32,8 @@ namespace Rti.Dds.Topics
             Expression = expression;
             Parameters = parameters.ToArray();
         }
-        public string Expression { get; }
-        public IReadOnlyList<string> Parameters { get; }
+        internal string Expression { get; }
+        internal IReadOnlyList<string> Parameters { get; }
         internal bool Matches(object sample) => Parsed.Matches(sample, Parameters);
     }
 
@@ -72,7 +72,7 @@ namespace Rti.Dds.Topics
 
         public string Name { get; }
         public string TypeName => RelatedTopic.TypeName;
-        public Topic<T> RelatedTopic { get; }
+        internal Topic<T> RelatedTopic { get; }
         public DomainParticipant DomainParticipant => RelatedTopic.DomainParticipant;
 
         public Filter Filter
