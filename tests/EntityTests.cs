@@ -15,7 +15,11 @@ public class EntityTests
     public void FilteredTopicReaderReceivesWhatTheCurrentFilterPasses()
     {
         using var participant = DomainParticipantInstance.Create(NextDomain());
-        var filtered = participant.GetOrCreateTopic(typeof(Ping)).WithFilter("Filtered", "Id > %0", "5");
+        var topic = participant.GetOrCreateTopic(typeof(Ping));
+        // The profile names the reader's QoS, so an unknown one fails.
+        Assert.Throws<InvalidOperationException>(() =>
+            participant.GetOrCreateSubscriber().GetOrCreateDataReader(topic.WithFilter("Other", "Id > 0"), "No::Such"));
+        var filtered = topic.WithFilter("Filtered", "Id > %0", "5");
         var reader = (DataReaderInstance<Ping>)participant.GetOrCreateSubscriber().GetOrCreateDataReader(filtered, "");
         var received = reader.DataAvailable<Ping>().Collect(out var subscription);
         List<int> Send(params int[] ids)
