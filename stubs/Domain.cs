@@ -99,7 +99,7 @@ namespace Rti.Dds.Domain
             lock (bus.Sync) return bus.Participants.FirstOrDefault();
         }
 
-        /// <summary>Finds a participant by name; the participant QoS here carries no name, so only named participants could match.</summary>
+        /// <summary>Finds a participant by the name its QoS gives it.</summary>
         public DomainParticipant? LookupParticipant(string participantName)
         {
             foreach (var bus in Bus.Buses())
@@ -133,7 +133,7 @@ namespace Rti.Dds.Domain
 
         public DomainParticipantQos Qos { get; set; }
         public int DomainId { get; }
-        internal string? Name => null;
+        internal string? Name => Qos?.ParticipantName.Name;
         internal override bool AutoEnableChildren => Qos?.EntityFactory.AutoEnableCreatedEntities ?? true;
 
         public void AssertLiveliness() { }

@@ -137,7 +137,7 @@ namespace Rti.Dds.Core
 
         private static object? ParseQos(XElement e) => e.Name.LocalName switch
         {
-            "participant_qos" => new DomainParticipantQos { EntityFactory = ParseEntityFactory(e) },
+            "participant_qos" => new DomainParticipantQos { EntityFactory = ParseEntityFactory(e), ParticipantName = ParseName(e, "participant_name") },
             "publisher_qos" => new PublisherQos { EntityFactory = ParseEntityFactory(e), PublisherName = ParseName(e, "publisher_name"), Presentation = ParsePresentation(e) },
             "subscriber_qos" => new SubscriberQos { EntityFactory = ParseEntityFactory(e), SubscriberName = ParseName(e, "subscriber_name"), Presentation = ParsePresentation(e) },
             "topic_qos" => new TopicQos(),
@@ -217,7 +217,7 @@ namespace Rti.Dds.Core.Policy
         public bool OrderedAccess { get; set; }
     }
 
-    /// <summary>Name policy (PublisherName / SubscriberName).</summary>
+    /// <summary>Name policy (ParticipantName / PublisherName / SubscriberName).</summary>
     public sealed record EntityName
     {
         public string Name { get; internal init; } = "";
@@ -263,6 +263,7 @@ namespace Rti.Dds.Domain
     public sealed record DomainParticipantQos
     {
         public EntityFactory EntityFactory { get; internal init; } = EntityFactory.Default;
+        public EntityName ParticipantName { get; internal init; } = new();
     }
 
     public sealed record DomainParticipantFactoryQos

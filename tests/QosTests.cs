@@ -69,6 +69,7 @@ public class QosTests
         QosResolver.Initialize(QosFile);
         using var participant = DomainParticipantInstance.Create(61, "Lib::Prof");
         Assert.False(participant.Qos.EntityFactory.AutoEnableCreatedEntities);
+        Assert.Same(participant.Entity, Rti.Dds.Domain.DomainParticipantFactory.Instance.LookupParticipant("ProfParticipant"));
 
         var publisher = participant.GetOrCreatePublisher("ProfPub", "Lib::Prof");
         Assert.Equal(QosResolver.GetPublisherQos("Lib::Prof"), participant.Entity.LookupPublisher("ProfPub")?.Qos);
