@@ -36,10 +36,5 @@ public static class MemberInfoExtensions
     }
 
     /// <summary>The declared type of a field or property.</summary>
-    public static Type GetActualType(this MemberInfo member) => member switch
-    {
-        FieldInfo field => field.FieldType,
-        PropertyInfo property => property.PropertyType,
-        _ => throw new NotSupportedException($"Not a field or property: {member}"),
-    };
+    public static Type GetActualType(this MemberInfo member) => ElviLor.Enc.Net.CdrSerializer.GetMemberType(member);
 }
