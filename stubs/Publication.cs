@@ -81,15 +81,15 @@ namespace Rti.Dds.Publication
             Check(sample);
             var instance = p?.InstanceHandle ?? InstanceHandle.Nil;
             var publisher = (Publisher)Parent!;
-            Outgoing item;
             lock (Bus.Sync)
             {
                 if (!Live) throw new DdsException(Disposed ? "DataWriter already disposed" : "DataWriter is not enabled");
                 if (!instance.IsNil && !_instances.Contains(instance)) throw new DdsException($"Instance {instance} is not registered");
-                item = new Outgoing(this, Copier.Copy(sample!), instance);
-                if (publisher.Holding) { publisher.Held.Add(item); return; }
+                // A held sample is copied now, so later changes to it by the caller are not published;
+                // a sample delivered at once is copied per reader by Deliver.
+                if (publisher.Holding) { publisher.Held.Add(new Outgoing(this, Copier.Copy(sample!), instance)); return; }
             }
-            Bus.Deliver(new[] { item });
+            Bus.Deliver(new[] { new Outgoing(this, sample!, instance) });
         }
     }
 

@@ -21,7 +21,10 @@ namespace Rti.Dds.Core
     public class QosProvider
     {
         private sealed record Entry(string Kind, string? TopicFilter, object Qos);
-        private sealed record LoadedProfile(string Library, string Name, Entry[] Entries);
+        private sealed record LoadedProfile(string Library, string Name, Entry[] Entries)
+        {
+            public string FullName { get; } = $"{Library}::{Name}";
+        }
         private sealed record State(string[] Libraries, LoadedProfile[] Profiles);
 
         /// <summary>Built-in defaults only; loads no file.</summary>
@@ -92,7 +95,7 @@ namespace Rti.Dds.Core
         }
 
         /// <summary>Every loaded profile as "Library::Profile".</summary>
-        public IEnumerable<string> GetQosProfiles() => state.Profiles.Select(p => $"{p.Library}::{p.Name}").ToArray();
+        public IEnumerable<string> GetQosProfiles() => state.Profiles.Select(p => p.FullName).ToArray();
 
         public DomainParticipantQos GetDomainParticipantQos() => Get<DomainParticipantQos>(null, "participant_qos", null);
         public DomainParticipantQos GetDomainParticipantQos(string profile) => Get<DomainParticipantQos>(profile, "participant_qos", null);
@@ -121,8 +124,8 @@ namespace Rti.Dds.Core
         {
             var profiles = state.Profiles;
             var found = profile is null
-                ? profiles.FirstOrDefault(p => $"{p.Library}::{p.Name}" == defaultProfile)
-                : profiles.FirstOrDefault(p => $"{p.Library}::{p.Name}" == profile) ?? throw new DdsException($"QoS profile not found: {profile}");
+                ? profiles.FirstOrDefault(p => p.FullName == defaultProfile)
+                : profiles.FirstOrDefault(p => p.FullName == profile) ?? throw new DdsException($"QoS profile not found: {profile}");
             var entries = found?.Entries.Where(e => e.Kind == kind).ToArray() ?? Array.Empty<Entry>();
             var entry = (topicName is null ? null : entries.FirstOrDefault(e => e.TopicFilter is { } f && Matches(f, topicName)))
                 ?? entries.FirstOrDefault(e => e.TopicFilter is null);

@@ -192,7 +192,10 @@ namespace Rti.Dds.Subscription
         public void EndAccess()
         {
             lock (Bus.Sync)
-                if (_access-- == 0) { _access = 0; throw new DdsException("EndAccess without BeginAccess"); }
+            {
+                if (_access == 0) throw new DdsException("EndAccess without BeginAccess");
+                _access--;
+            }
         }
     }
 }
