@@ -118,7 +118,8 @@ public class DdsBinarySerializer
     {
         if (source == null) return;
         Type type = source.GetType();
-        if (isDefaultAlign) align = BinaryUtil.GetAlign(type);
+        // The sample's own alignment then caps its members as a nested class's alignment caps its own.
+        if (isDefaultAlign) (align, isDefaultAlign) = (BinaryUtil.GetAlign(type), false);
 
         // Padding up to the next multiple of align, which must be a power of two. Example: size 5,
         // align 4 gives -5 & 3 = 3, so the struct starts at 8.
@@ -157,18 +158,8 @@ public class DdsBinarySerializer
         }
         else
         {
-            int alignCount = 0;
-            if (BinaryUtil.CheckMarshalAs(member, align, isDefaultAlign, ref alignCount))
-            {
-                // Fixed-size MarshalAs members align to the smaller of their own size and the
-                // struct alignment.
-                int pad = align > 1 ? -size & Math.Min(alignCount, align) - 1 : 0;
-                size += pad + alignCount;
-            }
-            else
-            {
-                BinaryUtil.SizeOf(member.GetValue(source), align, isDefaultAlign, ref size);
-            }
+            // Other members take the layout of the members of a nested class.
+            BinarySerializer.Size(memberType, member.GetValue(source), member, align, isDefaultAlign, encoding, ref size);
         }
     }
 
@@ -179,7 +170,7 @@ public class DdsBinarySerializer
     {
         if (source == null) return;
         Type type = source.GetType();
-        if (isDefaultAlign) align = BinaryUtil.GetAlign(type);
+        if (isDefaultAlign) (align, isDefaultAlign) = (BinaryUtil.GetAlign(type), false);
 
         int pad = align > 1 ? -currentPosition & align - 1 : 0;
         currentPosition += BinaryUtil.UpdatePadding(buffer, pad);
@@ -206,22 +197,7 @@ public class DdsBinarySerializer
         }
         else
         {
-            int alignCount = 0;
-            var marshal = BinaryUtil.CheckMarshalAs(member, align, isDefaultAlign, ref alignCount) ? member.GetCustomAttributes<MarshalAsAttribute>().FirstOrDefault() : default;
-            if (marshal != null)
-            {
-                BinarySerializer.EncodeDirect(value, align, isLittleEndian, encoding, buffer);
-                currentPosition += alignCount;
-            }
-            else
-            {
-                int sz = BinaryUtil.SizeOf(memberType, align);
-                // Value alignment is its own size capped at align; zero-size types align to 1.
-                int pad = align > 1 ? -currentPosition & Math.Min(sz > 0 ? sz : 1, align) - 1 : 0;
-                currentPosition += BinaryUtil.UpdatePadding(buffer, pad);
-                BinarySerializer.EncodeDirect(value, align, isLittleEndian, encoding, buffer);
-                currentPosition += sz;
-            }
+            BinarySerializer.Write(buffer, memberType, value, member, align, isDefaultAlign, isLittleEndian, encoding, ref currentPosition);
         }
     }
 
@@ -259,7 +235,7 @@ public class DdsBinarySerializer
         {
             foreach (var item in enumerableItems)
             {
-                EncodeInternal(item, align, isDefaultAlign, isLittleEndian, encoding, ref currentPosition, buffer);
+                BinarySerializer.EncodeAt(item, align, isDefaultAlign, isLittleEndian, encoding, ref currentPosition, buffer);
                 actualItems++;
             }
         }
@@ -288,7 +264,7 @@ public class DdsBinarySerializer
     {
         if (target == null) return;
 
-        if (isDefaultAlign) align = BinaryUtil.GetAlign(type);
+        if (isDefaultAlign) (align, isDefaultAlign) = (BinaryUtil.GetAlign(type), false);
         int pad = align > 1 ? -offset & align - 1 : 0;
         offset += pad;
 
@@ -312,36 +288,7 @@ public class DdsBinarySerializer
         }
         else
         {
-            // 使用 MarshalAs 或 SizeOf 的结果来推进 offset
-            int alignCount = 0;
-            if (!BinaryUtil.CheckMarshalAs(member, align, isDefaultAlign, ref alignCount))
-            {
-                BinaryUtil.SizeOf(member.GetValue(target), align, isDefaultAlign, ref alignCount);
-            }
-            // Members with no known size are skipped without moving the offset.
-            if (alignCount <= 0) return;
-            offset += align > 1 ? -offset & Math.Min(alignCount, align) - 1 : 0;
-
-            var value = member.GetValue(target);
-            // Existing reference-type instances are decoded in place, so their identity and any
-            // extra state are kept.
-            if (value != null && !memberType.IsValueType && memberType != typeof(string))
-            {
-                // 已初始化的嵌套对象 — 直接解码到现有实例
-                BinarySerializer.Decode(buf.Slice(offset), memberType, value, align, isLittleEndian);
-                offset += alignCount;
-            }
-            else
-            {
-                // null 或值类型 — 分配新实例后解码
-                object? decoded = BinaryUtil.InstanceOf(memberType);
-                if (decoded != null)
-                {
-                    BinarySerializer.Decode(buf.Slice(offset), memberType, decoded, align, isLittleEndian);
-                    member.SetValue(target, decoded);
-                }
-                offset += alignCount;
-            }
+            BinarySerializer.ReadMember(buf, target, member, align, isDefaultAlign, isLittleEndian, encoding, ref offset);
         }
     }
 
@@ -376,7 +323,7 @@ public class DdsBinarySerializer
             {
                 var item = Activator.CreateInstance(elemType);
                 if (item == null) break;
-                DecodeInternal(buf, item, elemType, align, isDefaultAlign, isLittleEndian, ref offset);
+                BinarySerializer.DecodeAt(buf, elemType, item, align, isDefaultAlign, isLittleEndian, encoding, ref offset);
                 if (elemType.IsValueType)
                     list.Add(item);
                 else

@@ -88,6 +88,21 @@ public class Pair
     public short Narrow { get; set; }
 }
 
+public class Crate
+{
+    public int Id { get; set; }
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 4)] public string Code = "";
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)] public int[] Pair = new int[2];
+    [Bound(8)] public string Name { get; set; } = "";
+    public string Note { get; set; } = "";
+    [Bound(3)] public ISequence<short> Sizes { get; set; } = new Sequence<short>();
+}
+
+public class CrateHolder
+{
+    public Crate Crate { get; set; } = new();
+}
+
 public class SerializationTests
 {
     private static byte[] Encode(DdsBinarySerializer serializer, object sample)
@@ -141,6 +156,20 @@ public class SerializationTests
         Assert.Equal(112, bytes.Length);
         Assert.Equal(serializer.SizeOf(sample), bytes.Length);
         Assert.True(serializer.Decode<DdsSample>(new ReadOnlySequence<byte>(bytes), out var decoded));
+        Assert.Equivalent(sample, decoded, strict: true);
+    }
+
+    [Fact]
+    public void DdsBinarySerializer_LaysOutTheSamplesOwnMembersAsThoseOfANestedClass()
+    {
+        var sample = new Crate { Id = 9, Code = "AB", Pair = [1, 2], Name = "crate", Note = "fragile", Sizes = new Sequence<short> { 1, 2 } };
+        var serializer = new DdsBinarySerializer();
+
+        var bytes = Encode(serializer, sample);
+
+        Assert.Equal(Encode(serializer, new CrateHolder { Crate = sample }), bytes);
+        Assert.Equal(serializer.SizeOf(sample), bytes.Length);
+        Assert.True(serializer.Decode<Crate>(new ReadOnlySequence<byte>(bytes), out var decoded));
         Assert.Equivalent(sample, decoded, strict: true);
     }
 

@@ -37,13 +37,6 @@ public static class BinarySerializer
             .Where(m => m is FieldInfo || m is PropertyInfo { CanRead: true } p && p.GetIndexParameters().Length == 0)
             .OrderBy(m => Depth(m.DeclaringType)).ThenBy(DeclarationOrder).ToArray());
 
-    /// <summary>Encodes <paramref name="value"/> as the start of an encoding (position 0); returns the bytes written.</summary>
-    public static int EncodeDirect(object? value, int align, bool isLittleEndian, Encoding encoding, IBufferWriter<byte> buffer)
-    {
-        int position = 0;
-        return EncodeAt(value, align, align <= 0, isLittleEndian, encoding, ref position, buffer);
-    }
-
     /// <summary>Encodes <paramref name="value"/> at <paramref name="currentPosition"/> and advances it; null writes nothing.</summary>
     public static int EncodeAt(object? value, int align, bool isDefaultAlign, bool isLittleEndian, Encoding encoding,
         ref int currentPosition, IBufferWriter<byte> buffer)
@@ -52,16 +45,6 @@ public static class BinarySerializer
         if (value is not null)
             Write(buffer, value.GetType(), value, null, align, isDefaultAlign, isLittleEndian, encoding, ref currentPosition);
         return currentPosition - start;
-    }
-
-    /// <summary>
-    /// Decodes a value of <paramref name="type"/> from the start of <paramref name="buffer"/> into
-    /// <paramref name="target"/>, with <see cref="Encoding"/> for text; returns the bytes read.
-    /// </summary>
-    public static int Decode(ReadOnlySequence<byte> buffer, Type type, object target, int align, bool isLittleEndian)
-    {
-        int offset = 0;
-        return DecodeAt(buffer, type, target, align, align <= 0, isLittleEndian, Encoding, ref offset);
     }
 
     /// <summary>
@@ -110,7 +93,7 @@ public static class BinarySerializer
         size += Pad(size, structAlign);
     }
 
-    private static void Write(IBufferWriter<byte> buffer, Type type, object? value, MemberInfo? member, int align,
+    internal static void Write(IBufferWriter<byte> buffer, Type type, object? value, MemberInfo? member, int align,
         bool isDefaultAlign, bool isLittleEndian, Encoding encoding, ref int position)
     {
         if (member is not null && BinaryUtil.FindConverter(type, member) is { } converter)
@@ -224,20 +207,25 @@ public static class BinarySerializer
         int structAlign = Cap(BinaryUtil.GetAlign(type), align);
         offset += Pad(offset, structAlign);
         foreach (var item in GetSerializableMembers(type))
-        {
-            var itemType = item.GetActualType();
-            // A converter stores the member on the instance itself.
-            if (BinaryUtil.FindConverter(itemType, item) is { } converter)
-            {
-                converter.Read(buffer, itemType, instance, item, structAlign, isDefaultAlign, isLittleEndian, encoding, ref offset);
-                continue;
-            }
-            var current = item.GetValue(instance);
-            var read = Read(buffer, itemType, current, item, structAlign, isDefaultAlign, isLittleEndian, encoding, ref offset);
-            if (itemType.IsValueType || !ReferenceEquals(read, current)) item.SetValue(instance, read);
-        }
+            ReadMember(buffer, instance, item, structAlign, isDefaultAlign, isLittleEndian, encoding, ref offset);
         offset += Pad(offset, structAlign);
         return instance;
+    }
+
+    /// <summary>Reads <paramref name="member"/> of <paramref name="instance"/> at <paramref name="offset"/> and stores it there.</summary>
+    internal static void ReadMember(ReadOnlySequence<byte> buffer, object instance, MemberInfo member, int align,
+        bool isDefaultAlign, bool isLittleEndian, Encoding encoding, ref int offset)
+    {
+        var memberType = member.GetActualType();
+        // A converter stores the member on the instance itself.
+        if (BinaryUtil.FindConverter(memberType, member) is { } converter)
+        {
+            converter.Read(buffer, memberType, instance, member, align, isDefaultAlign, isLittleEndian, encoding, ref offset);
+            return;
+        }
+        var current = member.GetValue(instance);
+        var read = Read(buffer, memberType, current, member, align, isDefaultAlign, isLittleEndian, encoding, ref offset);
+        if (memberType.IsValueType || !ReferenceEquals(read, current)) member.SetValue(instance, read);
     }
 
     /// <summary>Cuts encoded text to at most <paramref name="bound"/> bytes without splitting a UTF-8 character.</summary>

@@ -39,17 +39,13 @@ public static class BinaryUtil
         return size;
     }
 
-    /// <summary>
-    /// Adds to <paramref name="size"/> the bytes of <paramref name="value"/> laid out from its own start, after
-    /// padding <paramref name="size"/> to that byte count capped at <paramref name="align"/>, which is how
-    /// DdsBinarySerializer places a member value. A null value adds nothing.
-    /// </summary>
+    /// <summary>Adds to <paramref name="size"/> the bytes of <paramref name="value"/> laid out from its own start; a null value adds nothing.</summary>
     public static void SizeOf(object? value, int align, bool isDefaultAlign, ref int size)
     {
         if (value is null) return;
         int own = 0;
         BinarySerializer.Size(value.GetType(), value, null, align, isDefaultAlign, BinarySerializer.Encoding, ref own);
-        size += (align > 1 ? -size & Math.Min(Math.Max(own, 1), align) - 1 : 0) + own;
+        size += own;
     }
 
     /// <summary>
