@@ -85,7 +85,12 @@ public static class DDSTypeResolver
     {
         ArgumentNullException.ThrowIfNull(assembly);
 
-        foreach (var type in assembly.GetTypes())
+        Type?[] types;
+        // A type whose dependency cannot be loaded is left out; the other types still count.
+        try { types = assembly.GetTypes(); }
+        catch (ReflectionTypeLoadException ex) { types = ex.Types; }
+
+        foreach (var type in types.OfType<Type>())
         {
             if (IsEquatableType(type))
             {

@@ -56,6 +56,11 @@ namespace ElviLor.Enc.Net
             if (length > writeLength)
             {
                 var elementSize = GetElementSize(elementType, align, isDefaultAlign);
+                // With no element written yet, the zero bytes start at the alignment SizeOf pads to.
+                if (writeLength == 0 && align > 1)
+                {
+                    currentPosition += BinaryUtil.UpdatePadding(buffer, -currentPosition & (Math.Min(elementSize, align) - 1));
+                }
                 // Missing elements become zero bytes of the element's static size; three missing
                 // ints add 12 bytes.
                 var pad = (length - writeLength) * elementSize;

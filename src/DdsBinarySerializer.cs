@@ -89,8 +89,11 @@ public class DdsBinarySerializer
     /// <returns>解码是否成功</returns>
     public bool Decode<T>(ReadOnlySequence<byte> buffer, out T source) where T : new()
     {
-        source = new();
-        return Decode(buffer, source);
+        // A struct is decoded into one box and copied out of it, so the caller sees the values.
+        object boxed = new T();
+        var decoded = Decode(buffer, boxed);
+        source = (T)boxed;
+        return decoded;
     }
 
 
@@ -149,11 +152,18 @@ public class DdsBinarySerializer
             size += lenPad;
             size += 4; // uint32 数量
             // A bounded sequence always reserves room for bound elements whatever its current
-            // count; an unbounded one counts only its 4-byte length here.
+            // count; an unbounded one adds the elements it holds, as EncodeSequence writes them.
             if (bound > 0)
             {
                 int elemSize = GetElemSize(elemType, align, isDefaultAlign);
                 size += elemSize * bound;
+            }
+            else if (member.GetValue(source) is System.Collections.IEnumerable items)
+            {
+                foreach (var item in items)
+                {
+                    if (item != null) BinarySerializer.Size(item.GetType(), item, null, align, isDefaultAlign, encoding, ref size);
+                }
             }
         }
         else
@@ -216,6 +226,9 @@ public class DdsBinarySerializer
         {
             foreach (var _ in enumerable) actualCount++;
         }
+        int bound = GetBound(member);
+        // Items beyond the bound are not written, so the count and the reserved slots agree.
+        if (bound > 0 && actualCount > bound) actualCount = bound;
         var span = buffer.GetSpan(4);
         // The count is written in native byte order and then swapped for big-endian. This assumes
         // a little-endian host.
@@ -229,12 +242,12 @@ public class DdsBinarySerializer
         buffer.Advance(4);
         currentPosition += 4;
 
-        int bound = GetBound(member);
         int actualItems = 0;
         if (value is System.Collections.IEnumerable enumerableItems)
         {
             foreach (var item in enumerableItems)
             {
+                if (actualItems == actualCount) break;
                 BinarySerializer.EncodeAt(item, align, isDefaultAlign, isLittleEndian, encoding, ref currentPosition, buffer);
                 actualItems++;
             }

@@ -90,12 +90,13 @@ public class DdsTransport : AbstractTransport
                 }
             );
 
-        // Registering the subscription ties it to transport cleanup; the returned handle only
-        // deregisters it and does not dispose the subscription.
+        // Registering the subscription ties it to transport cleanup; the returned handle
+        // deregisters it and disposes the subscription.
         AddCleanUpTask(_disposable);
         return Disposable.Create(() =>
         {
             RemoveCleanUpTask(_disposable);
+            _disposable.Dispose();
         });
     }
 

@@ -82,9 +82,14 @@ public static class QosResolver
                 profile.UrlProfile.Add(qosUri);
                 profile.IgnoreUserProfile = true;
             }));
-            // The combined profile name is computed and then discarded; it is not stored and has
-            // no effect on the loaded provider.
-            var _ = GetProfile(libraryName, profileName);
+            // The combined profile name, when both parts are given, becomes every entity's default
+            // profile, so an empty profile resolves to it.
+            var profile = GetProfile(libraryName, profileName);
+            if (!string.IsNullOrEmpty(profile))
+            {
+                DefaultParticipantQosProfile = DefaultTopicQosProfile = DefaultSubscriberQosProfile = profile;
+                DefaultPublisherQosProfile = DefaultDataReaderQosProfile = DefaultDataWriterQosProfile = profile;
+            }
         }
         catch (UriFormatException ex)
         {

@@ -13,9 +13,14 @@ namespace ElviLor.Enc.Net
         private readonly NetworkCapture _capture;
 
         /// <summary>
+        /// Wrappers not yet disposed; capture is disabled when the last of them is.
+        /// </summary>
+        private static int _liveCount;
+
+        /// <summary>
         /// The handle may be null; Pause, Resume and Dispose all tolerate that.
         /// </summary>
-        internal RtiNetworkCapture(NetworkCapture capture) { _capture = capture; }
+        internal RtiNetworkCapture(NetworkCapture capture) { _capture = capture; Interlocked.Increment(ref _liveCount); }
 
         /// <summary>
         /// 캡처를 일시 중지합니다.
@@ -32,9 +37,11 @@ namespace ElviLor.Enc.Net
             // The capture handle is released before capture is disabled, so Disable never runs
             // while this capture is still live.
             _capture?.Dispose();
-            // Capture is disabled globally, so disposing one wrapper also stops any other capture
-            // that is still running.
-            NetworkCapture.Disable();
+            // Capture is disabled globally, so only the last live wrapper disables it.
+            if (Interlocked.Decrement(ref _liveCount) == 0)
+            {
+                NetworkCapture.Disable();
+            }
         }
 
         /// <summary>

@@ -19,6 +19,8 @@ public class MonitorTests
             capture.Pause();
             participant.Write(new CaptureMessage(2), "CaptureTopic");
             capture.Resume();
+            // Another capture ending leaves this one running.
+            RtiNetworkCapture.Start(participant, Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).Dispose();
             participant.Write(new CaptureMessage(3), "CaptureTopic");
         }
 

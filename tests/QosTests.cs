@@ -1,6 +1,8 @@
 using ElviLor.Enc.Net;
 using Omg.Dds.Core;
 using Rti.Dds.Core.Policy;
+using System.Reflection;
+using System.Reflection.Emit;
 
 namespace ElviLor.Enc.Net.Tests;
 
@@ -15,7 +17,17 @@ public class QosTests
     [Fact]
     public void ResolverListsAndResolvesTheFilesProfiles()
     {
-        QosResolver.Initialize(QosFile, "Lib", "Prof");
+        try
+        {
+            QosResolver.Initialize(QosFile, "Lib", "Prof");
+            // The library and profile given become the defaults for an empty profile.
+            Assert.Equal("ProfPub", QosResolver.GetPublisherQos("").PublisherName.Name);
+        }
+        finally
+        {
+            QosResolver.DefaultParticipantQosProfile = QosResolver.DefaultTopicQosProfile = QosResolver.DefaultPublisherQosProfile =
+                QosResolver.DefaultSubscriberQosProfile = QosResolver.DefaultDataReaderQosProfile = QosResolver.DefaultDataWriterQosProfile = "";
+        }
 
         Assert.Equal(new[] { "Lib", "Types" }, QosResolver.GetLibraries());
         Assert.Equal(new[] { "Prof", "Other" }, QosResolver.GetProfiles("Lib"));
@@ -82,6 +94,7 @@ public class QosTests
     {
         QosResolver.Initialize(QosFile);
         var full = typeof(QosTestMessage).FullName!;
+        LoadAssemblyWithAMissingDependency();
 
         ElviLor.Enc.Net.DDSTypeResolver.Refresh("Types");
         Assert.True(ElviLor.Enc.Net.DDSTypeResolver.TryResolveType(full, out var net));
@@ -99,5 +112,18 @@ public class QosTests
         Assert.True(ElviLor.Enc.Net.DDSTypeResolver.TryResolveType(full, out _));
         ElviLor.Enc.Net.DDSTypeResolver.Refresh("Lib");
         Assert.False(ElviLor.Enc.Net.DDSTypeResolver.TryResolveType(full, out _));
+    }
+
+    /// <summary>Loads an assembly whose type derives from one of an assembly that cannot be found, so its GetTypes throws.</summary>
+    private static void LoadAssemblyWithAMissingDependency()
+    {
+        var missing = new PersistedAssemblyBuilder(new AssemblyName("MissingBase"), typeof(object).Assembly);
+        var baseType = missing.DefineDynamicModule("MissingBase").DefineType("MissingBase.Base", TypeAttributes.Public);
+        baseType.CreateType();
+        var broken = new PersistedAssemblyBuilder(new AssemblyName("BrokenTypes"), typeof(object).Assembly);
+        broken.DefineDynamicModule("BrokenTypes").DefineType("BrokenTypes.Derived", TypeAttributes.Public, baseType).CreateType();
+        using var stream = new MemoryStream();
+        broken.Save(stream);
+        Assembly.Load(stream.ToArray());
     }
 }

@@ -103,6 +103,15 @@ public class CrateHolder
     public Crate Crate { get; set; } = new();
 }
 
+public class Tally
+{
+    public byte Flag { get; set; }
+    public long[] Longs { get; set; } = new long[2];
+    [Bound(2)] public ISequence<int> Bounded { get; set; } = new Sequence<int>();
+    public ISequence<int> Open { get; set; } = new Sequence<int>();
+    public int After { get; set; }
+}
+
 public class SerializationTests
 {
     private static byte[] Encode(DdsBinarySerializer serializer, object sample)
@@ -171,6 +180,29 @@ public class SerializationTests
         Assert.Equal(serializer.SizeOf(sample), bytes.Length);
         Assert.True(serializer.Decode<Crate>(new ReadOnlySequence<byte>(bytes), out var decoded));
         Assert.Equivalent(sample, decoded, strict: true);
+    }
+
+    [Fact]
+    public void DdsBinarySerializer_KeepsEmptyArraysAlignedOverfullSequencesBoundedAndSizesOpenSequences()
+    {
+        var sample = new Tally { Flag = 1, Longs = [], Bounded = new Sequence<int> { 1, 2, 3 }, Open = new Sequence<int> { 4, 5 }, After = 7 };
+        var serializer = new DdsBinarySerializer();
+
+        var bytes = Encode(serializer, sample);
+
+        Assert.Equal(serializer.SizeOf(sample), bytes.Length);
+        Assert.True(serializer.Decode<Tally>(new ReadOnlySequence<byte>(bytes), out var decoded));
+        Assert.Equivalent(new { Flag = (byte)1, Longs = new long[2], Bounded = new[] { 1, 2 }, Open = new[] { 4, 5 }, After = 7 }, decoded, strict: true);
+    }
+
+    [Fact]
+    public void Decode_FillsAStructTypeArgument()
+    {
+        var serializer = new DdsBinarySerializer();
+
+        Assert.True(serializer.Decode<DdsPoint>(new ReadOnlySequence<byte>(Encode(serializer, new DdsPoint { X = 1, Y = 2 })), out var point));
+
+        Assert.Equal((1, 2), (point.X, point.Y));
     }
 
     [Theory]

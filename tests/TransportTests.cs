@@ -98,6 +98,23 @@ public class TransportTests
     }
 
     [Fact]
+    public void DisposedBindingStopsTakingSamples()
+    {
+        using var transport = DDSBuilder.Create().WithDomain(NextDomain()).Build();
+        var transportReceived = new List<object>();
+        transport.DataReceived += (_, sample) => transportReceived.Add(sample);
+        transport.Bind<Ping>().Dispose();
+        var reader = (DataReaderInstance<Ping>)transport.Participant.GetOrCreateSubscriber().GetOrCreateDataReader(typeof(Ping));
+        var direct = reader.DataAvailable<Ping>().Collect(out var subscription);
+
+        transport.Write(Ping(1));
+
+        Assert.True(WaitFor(() => direct.Count == 1));
+        Assert.Empty(transportReceived);
+        subscription.Dispose();
+    }
+
+    [Fact]
     public void DataAvailableOfAnotherSampleTypeIsAnEmptyStream()
     {
         using var transport = DDSBuilder.Create().WithDomain(NextDomain()).Build();

@@ -18,7 +18,11 @@ public static class DDSTypeResolver
     private static IEnumerable<(string Key, Type Type)> GetEquatableTypes(Assembly assembly)
     {
         ArgumentNullException.ThrowIfNull(assembly, nameof(assembly));
-        foreach (var type in assembly.GetTypes())
+        Type?[] types;
+        // A type whose dependency cannot be loaded is left out; the other types still count.
+        try { types = assembly.GetTypes(); }
+        catch (ReflectionTypeLoadException ex) { types = ex.Types; }
+        foreach (var type in types.OfType<Type>())
         {
             if (IsEquatableType(type))
                 yield return (type.FullName ?? type.Name, type);
@@ -79,17 +83,24 @@ public static class DDSTypeResolver
 
     public static bool TryResolveType(string typeName, out (Type Type, string LibName) value)
     {
-        if (!typeCache.TryGetValue(typeName, out value))
+        // Read under the lock that Initialize and Refresh hold while they clear and refill the cache.
+        lock (lockObject)
         {
-            return false;
+            if (!typeCache.TryGetValue(typeName, out value))
+            {
+                return false;
+            }
+            return true;
         }
-        return true;
     }
     private static readonly Dictionary<string, (Type Type, string LibName)> typeCache = new(StringComparer.OrdinalIgnoreCase);
     private static bool isInitialized = false;
     private static readonly object lockObject = new();
 
-    public static IEnumerable<string> GetTypes() => typeCache.Keys;
+    public static IEnumerable<string> GetTypes()
+    {
+        lock (lockObject) return typeCache.Keys.ToArray();
+    }
 
 
     public static void Refresh(string libraryName)
