@@ -93,11 +93,10 @@ internal abstract record BaseConfiguration<TInstance, TEntity, TQos>
     {
         // The cast holds because TInstance is the concrete record itself, and "with" copies the
         // runtime type.
-        var result = (TInstance)(this with
+        return (TInstance)(this with
         {
             Profile = profile,
         });
-        return result;
     }
 
     /// <summary>
@@ -108,11 +107,10 @@ internal abstract record BaseConfiguration<TInstance, TEntity, TQos>
     public virtual TInstance WithPreEnable(Action<TEntity> action)
     {
         // Replaces the action rather than chaining it onto the existing one.
-        var result = (TInstance)(this with
+        return (TInstance)(this with
         {
             PreEnabled = action,
         });
-        return result;
     }
 
     /// <summary>
@@ -123,11 +121,10 @@ internal abstract record BaseConfiguration<TInstance, TEntity, TQos>
     public TInstance WithLookup(bool useLookupEntity = true)
     {
         // Calling with no argument turns lookup on.
-        var result = (TInstance)(this with
+        return (TInstance)(this with
         {
             UseLookupEntity = useLookupEntity,
         });
-        return result;
     }
 }
 
@@ -230,9 +227,7 @@ internal sealed record ParticipantConfiguration
     {
         // Clears Profile and pins the resolver to the given QoS, so the Qos property returns it
         // whatever profile is set later.
-        var result = this with { Profile = "", QosResolver = (_) => qos };
-
-        return result;
+        return this with { Profile = "", QosResolver = (_) => qos };
     }
 
     /// <summary>
@@ -319,9 +314,7 @@ internal sealed record SubscriberConfiguration
     /// <returns>설정이 적용된 새로운 sub 구성 객체</returns>
     public SubscriberConfiguration WithQos(Rti.Dds.Subscription.SubscriberQos qos)
     {
-        var result = this with { Profile = "", QosResolver = (_) => qos };
-
-        return result;
+        return this with { Profile = "", QosResolver = (_) => qos };
     }
 }
 
@@ -371,9 +364,7 @@ internal sealed record PublisherConfiguration
     /// <returns>설정이 적용된 새로운 pub 구성 객체</returns>
     public PublisherConfiguration WithQos(Rti.Dds.Publication.PublisherQos qos)
     {
-        var result = this with { Profile = "", QosResolver = (_) => qos };
-
-        return result;
+        return this with { Profile = "", QosResolver = (_) => qos };
     }
 }
 
@@ -438,8 +429,6 @@ internal sealed record TopicConfiguration
     public TopicConfiguration WithQos(Rti.Dds.Topics.TopicQos qos)
     {
         // Replaces the per-topic resolver, so the topic name no longer affects the returned QoS.
-        var result = this with { Profile = "", QosResolver = (_) => qos };
-
-        return result;
+        return this with { Profile = "", QosResolver = (_) => qos };
     }
 }

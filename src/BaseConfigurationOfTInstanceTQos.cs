@@ -62,9 +62,7 @@ internal abstract record BaseConfiguration<TInstance, TQos> : IDdsConfiguration<
 
         // The with expression copies every property, including QosResolver and UseLookupEntity,
         // and replaces only Qos.
-        var self = (TInstance)(this with { Qos = qos });
-
-        return self;
+        return (TInstance)(this with { Qos = qos });
     }
 
     /// <summary>
@@ -74,8 +72,6 @@ internal abstract record BaseConfiguration<TInstance, TQos> : IDdsConfiguration<
     public TInstance WithLookup(bool useLookupEntity = true)
     {
         // This copies the record, so Qos and the resolver stay as they were.
-        var self = (TInstance)(this with { UseLookupEntity = useLookupEntity });
-
-        return self;
+        return (TInstance)(this with { UseLookupEntity = useLookupEntity });
     }
 }

@@ -27,7 +27,7 @@ namespace ElviLor.Enc.Net
         /// <summary>
         /// Used as a concurrent set; the byte value carries no meaning.
         /// </summary>
-        private readonly ConcurrentDictionary<IDdsInstance, byte> _referenceInstance;
+        private readonly ConcurrentDictionary<IDdsInstance, byte> _referenceInstances;
 
         public DomainParticipantInstance? Participant => _provider?.Participant;
 
@@ -60,7 +60,7 @@ namespace ElviLor.Enc.Net
             // name, so a second unnamed filter on the same topic gets the same name.
             topicName = string.IsNullOrEmpty(topicName) ? "filtered_" + relatedTopic.Name : topicName;
             Key = TopicKey.Create(relatedTopic.Key.TopicType, topicName);
-            _referenceInstance = new ConcurrentDictionary<IDdsInstance, byte>();
+            _referenceInstances = new ConcurrentDictionary<IDdsInstance, byte>();
 
             // Entity stays null if the participant or its entity is missing; the filter methods
             // below then do nothing.
@@ -95,11 +95,11 @@ namespace ElviLor.Enc.Net
                 {
                     // Dependent instances are disposed first, because the filtered topic cannot be
                     // deleted while readers still use it.
-                    foreach (var reader in _referenceInstance.Keys)
+                    foreach (var reader in _referenceInstances.Keys)
                     {
                         reader.Dispose();
                     }
-                    _referenceInstance.Clear();
+                    _referenceInstances.Clear();
                     CleanupEntity(domainId, topicName, typeName);
                 }
                 catch (Exception ex)
@@ -211,12 +211,12 @@ namespace ElviLor.Enc.Net
 
         public void AddReference(IDdsInstance instance)
         {
-            _referenceInstance.TryAdd(instance, 0);
+            _referenceInstances.TryAdd(instance, 0);
         }
 
         public void RemoveReference(IDdsInstance instance)
         {
-            _referenceInstance.TryRemove(instance, out _);
+            _referenceInstances.TryRemove(instance, out _);
         }
 
         /// <summary>

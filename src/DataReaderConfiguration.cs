@@ -25,8 +25,6 @@ internal sealed record DataReaderConfiguration : BaseConfiguration<DataReaderCon
 
         // Profile is cleared so the fixed QoS is not mixed with a named profile; the lambda
         // ignores its argument either way.
-        var instance = this with { Profile = "" } with { QosResolver = qosResolver };
-
-        return instance;
+        return this with { Profile = "" } with { QosResolver = qosResolver };
     }
 }

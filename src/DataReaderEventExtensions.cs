@@ -118,7 +118,7 @@ public static class DataReaderEventExtensions
     private static bool IsEquatableType(this object sample)
     {
         // This is true only when the runtime type implements IEquatable of itself. Samples whose
-        // type does not are dropped without a log entry, both here and in ProcessClonedSample.
+        // type does not are dropped without a log entry, both in ProcessSample and in ProcessClonedSample.
         return typeof(IEquatable<>).MakeGenericType(sample.GetType()).IsAssignableFrom(sample.GetType());
     }
 
@@ -405,7 +405,7 @@ public static class DataReaderEventExtensions
     public static IObservable<T> DataAvailableThrottled<T>(this IDataReader reader, TimeSpan throttleTime, ITransport? transport = null, bool isNewSample = true, ReadCondition? condition = null, CancellationToken token = default)
         where T : class, IEquatable<T>, new()
     {
-        // Always clones, for the same reason as the buffered variant. An item is emitted only
+        // Always clones, as the buffered variant does. An item is emitted only
         // after throttleTime passes with no newer item. A stream that keeps arriving faster than
         // throttleTime emits nothing until it pauses.
         return reader.DataAvailable<T>(transport, true, condition, token).Throttle(throttleTime);

@@ -249,8 +249,7 @@ internal sealed class DataReaderInstance<T> : DdsInstance<TopicKey, DataReader<T
 		{
 			Entity = _provider.CreateDataReader<T>(config.TopicKey, config.Qos);
 
-			var topic = _provider.GetTopic<T>(config.TopicKey);
-			_referenceTopic = topic;
+			_referenceTopic = _provider.GetTopic<T>(config.TopicKey);
 
 			_referenceTopic?.AddReference(this);
 			IsLookupEntity = false;
@@ -365,8 +364,8 @@ internal sealed class DataReaderInstance<T> : DdsInstance<TopicKey, DataReader<T
 		// 완료 중 예외가 나더라도 DisposeContainedEntities 가 던지지 않도록 전체를 try/catch 로 감싼다.
 		try
 		{
-			((SubjectBase<Unit>)_lifetime).OnNext(Unit.Default);
-			((SubjectBase<Unit>)_lifetime).OnCompleted();
+			_lifetime.OnNext(Unit.Default);
+			_lifetime.OnCompleted();
 		}
 		catch (Exception e)
 		{

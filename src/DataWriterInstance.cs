@@ -271,7 +271,7 @@ public class DataWriterInstance<T> : DdsInstance<TopicKey, DataWriter<T>, DataWr
         }
         catch (Exception e)
         {
-            Logger?.Error("DataWriter", "Data Writer Exception", e, null, ("Message", (object)e.Message));
+            Logger?.Error("DataWriter", "Data Writer Exception", e, null, ("Message", e.Message));
         }
 
         return this;
@@ -290,7 +290,7 @@ public class DataWriterInstance<T> : DdsInstance<TopicKey, DataWriter<T>, DataWr
         }
         catch (Exception e)
         {
-            Logger?.Error("DataWriter", "Data Writer Exception", e, null, ("Message", (object)e.Message));
+            Logger?.Error("DataWriter", "Data Writer Exception", e, null, ("Message", e.Message));
         }
 
         return this;

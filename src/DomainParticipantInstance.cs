@@ -65,7 +65,7 @@ public class DomainParticipantInstance : DdsInstance<
   {
     // With a domain ID of -1 the participant name labels the logger instead, e.g.
     // "DomainParticipant[5]" versus "DomainParticipant[MyName]".
-    Logger = DdsInstance.CreateLogger($"DomainParticipant[{(config.DomainId == -1 ? config.ParticipantName : (object)config.DomainId)}]");
+    Logger = DdsInstance.CreateLogger($"DomainParticipant[{(config.DomainId == InvalidDomainId ? config.ParticipantName : (object)config.DomainId)}]");
     _topics = new ConcurrentDictionary<TopicKey, IDdsInstance>();
     _publishers = new ConcurrentDictionary<string, PublisherInstance>();
     _subscribers = new ConcurrentDictionary<string, SubscriberInstance>();
@@ -370,7 +370,7 @@ public class DomainParticipantInstance : DdsInstance<
     if (!config.UseLookupEntity) return false;
 
     // 도메인 ID로 조회
-    if (config.DomainId != -1)
+    if (config.DomainId != InvalidDomainId)
     {
       // Entity is assigned even when the lookup returns null, so a failed ID lookup leaves it null
       // before the name lookup or creation runs.
@@ -540,13 +540,13 @@ public class DomainParticipantInstance : DdsInstance<
 
     // One key can hold a topic of a different generic type if it was first created through another
     // T; that case throws rather than returning a mismatched instance.
-    return entity is not TopicInstance<T> publisher
+    return entity is not TopicInstance<T> topic
         ? throw new InvalidOperationException($"{
           (entity!.IsLookupEntity ? $"Topic with key {config.TopicKey}" : $"Topic with key {config.TopicKey}")} " +
               $"was {
                 (entity.IsLookupEntity ? "looked up but has incorrect type" : "created but has incorrect type")
               }. Expected {typeof(TopicInstance<T>).Name}, found {entity.GetType().Name}")
-        : publisher;
+        : topic;
   }
 
   /// <inheritdoc cref="IDomainParticipantProvider.GetOrCreateTopic{T}(TopicConfiguration)"/>
@@ -569,12 +569,12 @@ public class DomainParticipantInstance : DdsInstance<
     // The generic interface method is called through reflection because T is known only as a
     // runtime Type here; the binding flags must match the public instance method of
     // IDomainParticipantProvider.
-    return (ITopic)Common.MethodBuilderFactory.Create(typeof(IDomainParticipantProvider), nameof(this.GetOrCreateTopic))
+    return Common.MethodBuilderFactory.Create(typeof(IDomainParticipantProvider), nameof(this.GetOrCreateTopic))
       .Generic(t)
       .Arguments(typeof(TopicConfiguration))
       .BindingFlags(flags)
       .Instance(this)
-      .Invoke<object>(
+      .Invoke<ITopic>(
         new TopicConfiguration(TopicKey.Create(t, topicName, typeName)).WithProfile(profile));
   }
 
@@ -635,9 +635,8 @@ public class DomainParticipantInstance : DdsInstance<
     where T : class, IEquatable<T>
   {
     var publisher = GetOrCreatePublisher(publisherName);
-    var writer = publisher?.GetOrCreateDataWriter<T>(
+    return publisher?.GetOrCreateDataWriter<T>(
         new DataWriterConfiguration(topic).WithProfile(profile));
-    return writer;
   }
 
   /// <summary>
@@ -654,9 +653,8 @@ public class DomainParticipantInstance : DdsInstance<
     where T : class, IEquatable<T>
   {
     var publisher = GetOrCreatePublisher(publisherName);
-    var writer = publisher?.GetOrCreateDataWriter<T>(
+    return publisher?.GetOrCreateDataWriter<T>(
         new DataWriterConfiguration(TopicKey.Create(typeof(T), topicName, typeName)).WithProfile(profile));
-    return writer;
   }
 
   /// <summary>
@@ -670,8 +668,7 @@ public class DomainParticipantInstance : DdsInstance<
     TopicKey topic, string profile = "", string publisherName = "DefaultPublisher")
   {
     var publisher = this.GetOrCreatePublisher(publisherName);
-    var writer = publisher?.GetOrCreateDataWriter(topic, profile);
-    return writer;
+    return publisher?.GetOrCreateDataWriter(topic, profile);
   }
 
   /// <summary>
@@ -689,7 +686,7 @@ public class DomainParticipantInstance : DdsInstance<
   {
     // A missing publisher or writer makes this return false; a true result means only that a
     // writer was ready, not that the sample was delivered.
-    var writer = this.GetOrCreateDataWriter<T>(TopicKey.Create(typeof(T), topicName, typeName), profile, publisherName) as DataWriterInstance<T>;
+    var writer = this.GetOrCreateDataWriter<T>(TopicKey.Create(typeof(T), topicName, typeName), profile, publisherName);
     if (writer == null) return false;
     writer?.Write(value);
     return true;

@@ -86,7 +86,7 @@ public class PublisherInstance : DdsInstance<string, Publisher, PublisherQos>, I
     {
         // The domain id is read once now, so cleanup logs can still report it after the entity is
         // gone; -1 marks an entity with no participant.
-        var domainId = Entity?.DomainParticipant?.DomainId ?? -1;
+        var domainId = Entity?.DomainParticipant?.DomainId ?? InvalidDomainId;
         // Disposing the token first removes this publisher from the provider's registry, then
         // releases the native entity.
         Token = new CompositeDisposable(
@@ -262,7 +262,7 @@ public class PublisherInstance : DdsInstance<string, Publisher, PublisherQos>, I
 
         // A key already cached with a writer of a different sample type is rejected rather than
         // cast.
-        if (instance is not DataWriterInstance<T> info)
+        if (instance is not DataWriterInstance<T> typedWriter)
         {
             var source = (instance as IDdsInstance)?.IsLookupEntity == true
                             ? $"DataWriter with key {config.TopicKey} was looked up but has incorrect type."
@@ -272,7 +272,7 @@ public class PublisherInstance : DdsInstance<string, Publisher, PublisherQos>, I
                 $"{source} Expected {typeof(DataWriter<T>).Name}, found {instance.GetType().Name}");
         }
 
-        return info;
+        return typedWriter;
     }
 
     public IDataWriter GetOrCreateDataWriter(

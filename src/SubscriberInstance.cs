@@ -105,7 +105,7 @@ namespace ElviLor.Enc.Net
         {
             // Falls back to -1 when the participant is unreachable; the value is used only in log
             // text.
-            var domainId = Entity?.DomainParticipant?.DomainId ?? -1;
+            var domainId = Entity?.DomainParticipant?.DomainId ?? InvalidDomainId;
 
             // Order matters on dispose: the cache entry is removed before the native entity is
             // released, so no caller can fetch a subscriber whose entity is going away.
@@ -409,9 +409,9 @@ namespace ElviLor.Enc.Net
             {
                 _ = _dataReaders.TryRemove(key, out _);
 
-                if (instance is IDdsInstance instance1)
+                if (instance is IDdsInstance ddsInstance)
                 {
-                    instance1?.Dispose();
+                    ddsInstance?.Dispose();
                 }
 
                 throw new ObjectDisposedException(GetType().FullName);

@@ -128,7 +128,7 @@ namespace ElviLor.Enc.Net
 
         private void InitializeDisposable(TopicConfiguration config)
         {
-            var domainId = Entity?.DomainParticipant?.DomainId ?? -1;
+            var domainId = Entity?.DomainParticipant?.DomainId ?? InvalidDomainId;
             var topicName = config.TopicName;
             var typeName = config.TypeName;
 
@@ -287,9 +287,9 @@ namespace ElviLor.Enc.Net
             {
                 // Referencing instances are disposed before the filtered topics they may be
                 // reading through.
-                foreach (var reader in _referenceInstances.Keys)
+                foreach (var instance in _referenceInstances.Keys)
                 {
-                    reader.Dispose();
+                    instance.Dispose();
                 }
                 _referenceInstances.Clear();
 
