@@ -26,10 +26,8 @@ namespace ElviLor.Enc.Net {
             if (member is null) return 0;
 
             // The bound from BoundAttribute is cached per member; 0 means unbounded.
-            int bound = BoundCache.GetOrAdd(member, static m =>
+            return BoundCache.GetOrAdd(member, static m =>
                 m.GetCustomAttribute<BoundAttribute>()?.Value ?? 0);
-
-            return bound;
         }
 
         public bool CanConvert(Type type, MemberInfo? member) {

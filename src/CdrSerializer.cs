@@ -152,8 +152,8 @@ namespace ElviLor.Enc.Net
 
                 // Alignment is relative to the body start, so the header is not counted in the
                 // position; a 4-byte int right after the header is at position 0 with no padding.
-                var posiiton = 0; // 인캡슐레이션 헤더(4바이트) 이후를 0으로 시작한다.
-                WriteValue(buffer, source.GetType(), source, null, ref posiiton);
+                var position = 0; // 인캡슐레이션 헤더(4바이트) 이후를 0으로 시작한다.
+                WriteValue(buffer, source.GetType(), source, null, ref position);
                 return true;
             }
             catch (Exception ex)
@@ -360,7 +360,7 @@ namespace ElviLor.Enc.Net
         }
 
         /// <summary>    
-        /// <see cref="WriteUInt32"/>의 역 연산입니다. <see cref="Offset"/>을 정렬 후 증가시키며,
+        /// <see cref="WriteUInt32"/>의 역 연산입니다. <paramref name="offset"/>을 정렬 후 증가시키며,
         /// 남은 데이터가 부족한 경우 예외를 발생시킵니다.
         /// </summary>        
         public uint ReadUInt32(ReadOnlySequence<byte> buffer, ref int offset)
@@ -500,9 +500,8 @@ namespace ElviLor.Enc.Net
                 throw new InvalidOperationException("인캡슐레이션 헤더를 읽기에 버퍼가 부족합니다.");
             }
             // Only the first two bytes are compared; the options bytes are skipped.
-            var bytes = buffer.Slice(0, 2);
             Span<byte> span = stackalloc byte[2];
-            bytes.CopyTo(span);
+            buffer.Slice(0, 2).CopyTo(span);
             if (span[0] != 0x00 || span[1] != HeaderIdentifier)
             {
                 throw new InvalidOperationException(

@@ -57,11 +57,11 @@ namespace ElviLor.Enc.Net
             {
                 // The handler forwards events only; it never calls OnCompleted, so the stream
                 // lasts until the subscription is disposed.
-                var handler = createHandler((c, status) =>
+                var handler = createHandler((sender, status) =>
                 {
                     // This runs on whatever thread raises the event, and concurrent events can
                     // reach the observer concurrently.
-                    observer.OnNext((c, status));
+                    observer.OnNext((sender, status));
                 });
 
                 subscribe(entity, handler);

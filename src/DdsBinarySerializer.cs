@@ -51,9 +51,9 @@ public class DdsBinarySerializer
         }
         // The buffer is rented at the SizeOf size, so SizeOf and the encode path must lay out the
         // same padding and bounds.
-        var buffer2 = RentedBuffer.Create<byte>(this.SizeOf(source));
-        buffer = buffer2;
-        return Encode(source, (IBufferWriter<byte>)buffer2);
+        var rented = RentedBuffer.Create<byte>(this.SizeOf(source));
+        buffer = rented;
+        return Encode(source, rented);
     }
     /// <summary>
     /// 编码为字节数组

@@ -74,7 +74,7 @@ public class DdsTransport : AbstractTransport
     {
         // The subscription is forwarded as transport events, so receivers observe DataReceived and
         // ReadCompleted rather than the stream itself.
-        IDisposable _disposable = DataAvailable<T>(topicKey, condition, profile, subscriberName)
+        IDisposable subscription = DataAvailable<T>(topicKey, condition, profile, subscriberName)
             .Subscribe(
                 onNext: (sample) =>
                 {
@@ -92,11 +92,11 @@ public class DdsTransport : AbstractTransport
 
         // Registering the subscription ties it to transport cleanup; the returned handle
         // deregisters it and disposes the subscription.
-        AddCleanUpTask(_disposable);
+        AddCleanUpTask(subscription);
         return Disposable.Create(() =>
         {
-            RemoveCleanUpTask(_disposable);
-            _disposable.Dispose();
+            RemoveCleanUpTask(subscription);
+            subscription.Dispose();
         });
     }
 

@@ -7,7 +7,7 @@ namespace ElviLor.Enc.Net {
     /// 일반적으로 DataWriter/Reader에 키로 사용되며 DomainParticipant에 DataWriter/Reader을 등록하는 데에도 사용됩니다.
     /// </para>
     /// <para>
-    /// <strong>Note)</strong> (<see cref="TopicType"/>, new String(), string.Empty)는 등록된 TypeSupp 목록에서 TypeSupport를 찾지 못하는 상황을
+    /// <strong>Note)</strong> (<see cref="TopicType"/>, new String(), string.Empty)는 등록된 TypeSupport 목록에서 TypeSupport를 찾지 못하는 상황을
     /// 해결하기 위한 메서드입니다.
     /// </para>
     /// </remarks>
@@ -25,15 +25,15 @@ namespace ElviLor.Enc.Net {
         /// DDS에 등록된 토픽 이름입니다.
         /// </summary>
         /// <remarks>
-        /// 기본 값은 <see cref="TopicType"/>.Name으로, 일반 WritenR/Reader 모델과 UnTyped WritenR/Reader에 모두 유효합니다.
+        /// 기본 값은 <see cref="TopicType"/>.Name으로, 일반 Writer/Reader 모델과 UnTyped Writer/Reader에 모두 유효합니다.
         /// </remarks>
         public string TopicName { get; init; } = TopicName;
         /// <summary>
         /// DDS에 등록된 타입 이름입니다.
         /// </summary>
         /// <remarks>
-        /// 기본 값은 <see cref="TopicType"/>.Name으로, 일반 WritenR/Reader 모델을 사용할 때에 유효하고,
-        /// UnTyped WritenR/Reader 모델을 사용할 때에는 .NET DDS Framework에서 요구하는 이름이 입력되어 있습니다.
+        /// 기본 값은 <see cref="TopicType"/>.Name으로, 일반 Writer/Reader 모델을 사용할 때에 유효하고,
+        /// UnTyped Writer/Reader 모델을 사용할 때에는 .NET DDS Framework에서 요구하는 이름이 입력되어 있습니다.
         /// </remarks>
         public string TypeName { get; init; } = TypeName;
 

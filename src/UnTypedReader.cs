@@ -31,13 +31,13 @@ namespace ElviLor.Enc.Net {
         protected override void ApplyAdditionalProperties(TopicObject topicObject) {
             // A null or empty SubscriberName skips the step and keeps whatever subscriber name the
             // reader entity already holds.
-            if (topicObject is DdsReader entity && !string.IsNullOrEmpty(SubscriberName)) {
-                PropertyCache c = PropertyCacheHelper.GetPropertyCache(GenericType);
+            if (topicObject is DdsReader reader && !string.IsNullOrEmpty(SubscriberName)) {
+                PropertyCache propertyCache = PropertyCacheHelper.GetPropertyCache(GenericType);
                 try {
                     // The property is only written when the cached property exists and has a
                     // setter; otherwise nothing is applied and no error is raised.
-                    if (c.SubscriberNameProperty?.CanWrite == true)
-                        c.SubscriberNameProperty.SetValue(entity, SubscriberName);
+                    if (propertyCache.SubscriberNameProperty?.CanWrite == true)
+                        propertyCache.SubscriberNameProperty.SetValue(reader, SubscriberName);
                 } catch (Exception ex) {
                     // Reflection failures are rethrown with the original as inner exception so the
                     // caller sees the cause.

@@ -33,7 +33,7 @@ namespace ElviLor.Enc.Net
             return Observable.Create<object>(observer =>
             {
                 // void 반환 DataAvailable 핸들러 — DDS 콜백 스레드에서 동기 호출된다.
-                DataAvailableEventHandler dataAvailableHandler = reader =>
+                DataAvailableEventHandler dataAvailableHandler = sender =>
                 {
                     try
                     {
@@ -46,11 +46,11 @@ namespace ElviLor.Enc.Net
 
                         // Take removes the samples from the reader cache, so two subscriptions on
                         // one reader compete for the same samples.
-                        var t = (condition == null) ? reader.SelectUntyped() : reader.SelectUntyped().WithCondition(condition);
+                        var selector = (condition == null) ? sender.SelectUntyped() : sender.SelectUntyped().WithCondition(condition);
 
                         // Disposing the loan returns the buffers, so any object that escapes the
                         // loop without a clone may refer to loaned memory.
-                        using (var samples = (LoanedSamples<object>)t.Take())
+                        using (var samples = (LoanedSamples<object>)selector.Take())
                         {
                             foreach (var data in samples.ValidData())
                             {

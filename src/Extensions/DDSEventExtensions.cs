@@ -21,7 +21,7 @@ internal static class DDSEventExtensions
         return entity == null ? Observable.Empty<(TEntity Entity, TStatus Status)>() : Observable.Create<(TEntity Entity, TStatus Status)>(observer =>
         {
             // 创建事件处理器
-            THandler handler = createHandler((h, status) => observer.OnNext((h, status)));
+            THandler handler = createHandler((sender, status) => observer.OnNext((sender, status)));
             // 订阅事件
             subscribe(entity, handler);
             // 返回资源释放句柄

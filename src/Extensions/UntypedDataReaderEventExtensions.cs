@@ -22,13 +22,13 @@ public static class UntypedDataReaderEventExtensions
             return Observable.Create<object>(observer =>
             {
                 // 创建并注册数据可用事件处理器
-                DataAvailableEventHandler handler = reader =>
+                DataAvailableEventHandler handler = sender =>
                 {
                     try
                     {
                         // 检查取消请求
                         if (token.IsCancellationRequested) return;
-                        var selector = reader.SelectUntyped();
+                        var selector = sender.SelectUntyped();
                         if (condition is not null)
                         {
                             selector = selector.WithCondition(condition);

@@ -54,7 +54,7 @@ public static class DDSFactory
                                         string typeName = "",
                                         string name = "",
                                         string profile = "",
-                                        string subscriberName = "DefaultSubscriber") => (DdsReader)(UnTypedTopicObject<DdsReader>)UnTypedReader.Create(topicType, topicName, typeName, name, profile, subscriberName);
+                                        string subscriberName = "DefaultSubscriber") => (DdsReader)UnTypedReader.Create(topicType, topicName, typeName, name, profile, subscriberName);
 
 
     public static DdsWriter DataWriter<T>(string topicName = "",
