@@ -37,15 +37,22 @@ public static class QosResolver
 
     /// <summary>
     /// These defaults apply only when the caller passes an empty profile; an explicit profile
-    /// always wins.
+    /// always wins. One left empty reads the profile that Initialize gave with the current provider.
     /// </summary>
-    public static string DefaultParticipantQosProfile { get; set; } = DefaultQosProfile;
-    public static string DefaultTopicQosProfile { get; set; } = DefaultQosProfile;
-    public static string DefaultSubscriberQosProfile { get; set; } = DefaultQosProfile;
-    public static string DefaultPublisherQosProfile { get; set; } = DefaultQosProfile;
-    public static string DefaultDataReaderQosProfile { get; set; } = DefaultQosProfile;
-    public static string DefaultDataWriterQosProfile { get; set; } = DefaultQosProfile;
+    public static string DefaultParticipantQosProfile { get => OrProviderProfile(field); set; } = DefaultQosProfile;
+    public static string DefaultTopicQosProfile { get => OrProviderProfile(field); set; } = DefaultQosProfile;
+    public static string DefaultSubscriberQosProfile { get => OrProviderProfile(field); set; } = DefaultQosProfile;
+    public static string DefaultPublisherQosProfile { get => OrProviderProfile(field); set; } = DefaultQosProfile;
+    public static string DefaultDataReaderQosProfile { get => OrProviderProfile(field); set; } = DefaultQosProfile;
+    public static string DefaultDataWriterQosProfile { get => OrProviderProfile(field); set; } = DefaultQosProfile;
     public const string DefaultQosProfile = "";
+
+    /// <summary>
+    /// The "Library::Profile" that Initialize was given with the current provider, or empty; it
+    /// lasts until Initialize replaces the provider.
+    /// </summary>
+    private static string ProviderProfile { get; set; } = DefaultQosProfile;
+    private static string OrProviderProfile(string profile) => string.IsNullOrEmpty(profile) ? ProviderProfile : profile;
 
     /// <summary>
     /// Both parts are needed, for example "Lib" and "Prof" give "Lib::Prof"; if either is empty the
@@ -70,6 +77,7 @@ public static class QosResolver
         {
             // Keep the default QosProvider
             Provider = Rti.Dds.Core.QosProvider.Default;
+            ProviderProfile = DefaultQosProfile;
             return;
         }
 
@@ -82,14 +90,9 @@ public static class QosResolver
                 profile.UrlProfile.Add(qosUri);
                 profile.IgnoreUserProfile = true;
             }));
-            // The combined profile name, when both parts are given, becomes every entity's default
-            // profile, so an empty profile resolves to it.
-            var profile = GetProfile(libraryName, profileName);
-            if (!string.IsNullOrEmpty(profile))
-            {
-                DefaultParticipantQosProfile = DefaultTopicQosProfile = DefaultSubscriberQosProfile = profile;
-                DefaultPublisherQosProfile = DefaultDataReaderQosProfile = DefaultDataWriterQosProfile = profile;
-            }
+            // The combined profile name, when both parts are given, is the default of every entity
+            // whose own default is empty, for as long as this provider is the current one.
+            ProviderProfile = GetProfile(libraryName, profileName);
         }
         catch (UriFormatException ex)
         {

@@ -20,14 +20,12 @@ public class QosTests
         try
         {
             QosResolver.Initialize(QosFile, "Lib", "Prof");
-            // The library and profile given become the defaults for an empty profile.
+            // The library and profile given are the defaults for an empty profile while their provider lasts.
             Assert.Equal("ProfPub", QosResolver.GetPublisherQos("").PublisherName.Name);
+            QosResolver.Initialize();
+            Assert.Equal("", QosResolver.GetPublisherQos("").PublisherName.Name);
         }
-        finally
-        {
-            QosResolver.DefaultParticipantQosProfile = QosResolver.DefaultTopicQosProfile = QosResolver.DefaultPublisherQosProfile =
-                QosResolver.DefaultSubscriberQosProfile = QosResolver.DefaultDataReaderQosProfile = QosResolver.DefaultDataWriterQosProfile = "";
-        }
+        finally { QosResolver.Initialize(QosFile); }
 
         Assert.Equal(new[] { "Lib", "Types" }, QosResolver.GetLibraries());
         Assert.Equal(new[] { "Prof", "Other" }, QosResolver.GetProfiles("Lib"));
